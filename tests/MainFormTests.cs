@@ -1,0 +1,86 @@
+using System;
+using System.Collections;
+using System.ComponentModel;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using ICSharpCode.SharpZipLib.Zip;
+using Xunit;
+
+namespace UnresRef.Tests {
+	/// <summary>
+	/// The jobs of the main form, run as Program joins them: a MainForm on an archive, keys through ProcessCmdKey.
+	/// </summary>
+	public class MainFormTests : TempFolder {
+		#region Helpers
+			/// <summary>
+			/// Writes a group archive; entries are pairs of a file's name and its text after the 88-byte header.
+			/// </summary>
+			private string Archive(string name, params string[] entries) {
+				string path = Path.Combine(this.dir, name);
+
+				using (ZipOutputStream zip = new ZipOutputStream(File.Create(path))) {
+					for (int i = 0; i < entries.Length; i += 2) {
+						byte[] data = new byte[88 + entries[i + 1].Length];
+						for (int c = 0; c < entries[i + 1].Length; c++) {
+							data[88 + c] = (byte)entries[i + 1][c];
+						}
+
+						zip.PutNextEntry(new ZipEntry(entries[i]));
+						zip.Write(data, 0, data.Length);
+					}
+				}
+
+				return path;
+			}
+
+			private static T Get<T>(Form form, string name) where T : Control {
+				return (T)form.Controls[name];
+			}
+
+			private static bool Key(MainForm form, Keys keys) {
+				MethodInfo process = typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance);
+
+				return (bool)process.Invoke(form, new object[] { new Message(), keys });
+			}
+
+			/// <summary>
+			/// Opens the form on a new archive and scans it with Ctrl+S.
+			/// </summary>
+			private MainForm Scan(params string[] entries) {
+				MainForm form = new MainForm(this.Archive("group.tig", entries));
+
+				Assert.True(Key(form, Keys.Control | Keys.S));
+				return form;
+			}
+
+			private static string Texts(TreeNodeCollection nodes) {
+				string s = string.Empty;
+
+				foreach (TreeNode node in nodes) {
+					s += "[" + node.Text + (node.ForeColor == Color.Red ? "!" : "") + Texts(node.Nodes) + "]";
+				}
+
+				return s;
+			}
+		#endregion
+
+		#region Jobs
+			[Fact]
+			public void ScanShowsMissingReferencesInRedAndCountsThem() {
+				Directory.CreateDirectory(Path.Combine(this.dir, "group"));
+				File.WriteAllText(Path.Combine(this.dir, "group", "main.stale.89p"), "from an earlier scan");
+
+				MainForm form = this.Scan(
+					"main.prog.89p", "\rprog()\rPrgm\r main\\helper(1)\r main\\gone(2)\r main\\gone(3)\rEndPrgm",
+					"main.helper.89f", "\rhelper(x)\rFunc\rReturn x\rEndFunc",
+					"main.lib.89z", "\r main\\none(1)",
+					"util.other.89p", "\rother()\rPrgm\r main\\prog()\rEndPrgm");
+
+				Assert.Equal("[main![main.prog.89p![main.gone (n)!]]]", Texts(Get<TreeView>(form, "tvResults").Nodes));
+				Assert.Equal("1 unresolved references found (3 files scanned)", Get<Label>(form, "lblState").Text);
+			}
+		#endregion
+	}
+}
