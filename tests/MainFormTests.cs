@@ -81,6 +81,24 @@ namespace UnresRef.Tests {
 				Assert.Equal("[main![main.prog.89p![main.gone (n)!]]]", Texts(Get<TreeView>(form, "tvResults").Nodes));
 				Assert.Equal("1 unresolved references found (3 files scanned)", Get<Label>(form, "lblState").Text);
 			}
+
+			[Fact]
+			public void ScanGivesOneNodeForEachFolder() {
+				string[] entries = new string[32];
+				string[] folders = { "alpha", "beta", "gamma", "delta" };
+
+				for (int i = 0; i < 16; i++) {
+					entries[2 * i] = folders[i % 4] + ".p" + i / 4 + ".89p";
+					entries[2 * i + 1] = "\r main\\none(1)";
+				}
+
+				TreeNodeCollection nodes = Get<TreeView>(this.Scan(entries), "tvResults").Nodes;
+
+				Assert.Equal(4, nodes.Count);
+				foreach (TreeNode node in nodes) {
+					Assert.Equal(4, node.Nodes.Count);
+				}
+			}
 		#endregion
 	}
 }

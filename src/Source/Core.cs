@@ -84,6 +84,7 @@ namespace UnresRef {
 				catch (Exception ex) {
 					Core.Error(ex);
 				}
+				colFiles.Sort(StringComparer.Ordinal); // folders one after another, as on Windows
 				
 				if (colFiles.Count == 0) {
 					colFiles = null;
