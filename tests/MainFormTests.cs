@@ -55,6 +55,9 @@ namespace UnresRef.Tests {
 				return form;
 			}
 
+			/// <summary>
+			/// The tree as text: each node in brackets with its children, "!" after a red one.
+			/// </summary>
 			private static string Texts(TreeNodeCollection nodes) {
 				string s = string.Empty;
 
@@ -98,6 +101,34 @@ namespace UnresRef.Tests {
 				foreach (TreeNode node in nodes) {
 					Assert.Equal(4, node.Nodes.Count);
 				}
+			}
+
+			[Fact]
+			public void AnEmptyArchiveIsReportedAndTheNextScanIsShown() {
+				MainForm form = new MainForm(this.Archive("empty.tig"));
+				form.Show();
+
+				Assert.True(Key(form, Keys.Control | Keys.S));
+				Assert.Equal("The TI group file is empty", Get<Label>(form, "lblState").Text);
+
+				Get<TextBox>(form, "tbPath").Text = this.Archive("next.tig", "main.a.89p", "\r main\\gone(1)");
+				Key(form, Keys.Control | Keys.S);
+				Assert.True(Get<TreeView>(form, "tvResults").Nodes[0].IsVisible);
+				form.Close();
+			}
+
+			[Fact]
+			public void FiltersChooseCallersAndReferences() {
+				MainForm form = new MainForm(this.Archive("group.tig",
+					"main.prog.89p", "\r main\\helper(1)\r main\\gone(2)\r ab\x80\\fn(3)\r ab\x80\\fn(4)",
+					"main.helper.89f", "\rReturn 1",
+					"ab_alpha_.fn.89f", "\rReturn 2"));
+
+				Get<CheckBox>(form, "cbFound").Checked = true;
+				Get<CheckBox>(form, "cbNoRefs").Checked = true;
+				Key(form, Keys.Control | Keys.S);
+
+				Assert.Equal("[ab_alpha_[ab_alpha_.fn.89f]][main![main.helper.89f][main.prog.89p![main.helper][main.gone!][ab_alpha_.fn (n)]]]", Texts(Get<TreeView>(form, "tvResults").Nodes));
 			}
 		#endregion
 	}

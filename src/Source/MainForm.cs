@@ -141,6 +141,7 @@ namespace UnresRef {
 				}
 				else {
 					lbl.Text = "The TI group file is empty";
+					view.EndUpdate();
 				}
 
 				core.Dispose();
@@ -283,7 +284,7 @@ namespace UnresRef {
 				bool exists = this.FileExits(reference);
 
 				if ((this.cbMissing.Checked && !exists) || this.cbFound.Checked) {
-					TreeNode refNode = this.GetSubnode(callerNode, reference);
+					TreeNode refNode = this.GetSubnode(callerNode, Core.ConvertAll(Core.Greek, reference));
 
 					if (refNode == null) {
 						TreeNode newRefNode = callerNode.Nodes.Add(Core.ConvertAll(Core.Greek, reference));
