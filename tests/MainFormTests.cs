@@ -71,6 +71,38 @@ namespace UnresRef.Tests {
 
 		#region Jobs
 			[Fact]
+			public void StartFillsThePathAndEnablesScanForAnArchiveAndAFilter() {
+				string tig = this.Archive("start.tig");
+				MainForm form = new MainForm(tig);
+
+				Assert.Equal("UnresRef 1.0.0", form.Text);
+				Assert.Equal(tig, Get<TextBox>(form, "tbPath").Text);
+				Assert.True(Get<Button>(form, "bScan").Enabled);
+				Get<CheckBox>(form, "cbMissing").Checked = false;
+				Assert.False(Get<Button>(form, "bScan").Enabled);
+				Assert.False(Get<Button>(new MainForm(tig + ".none"), "bScan").Enabled);
+			}
+
+			[Fact]
+			public void CtrlOIsTheSelectKeyAndOtherKeysGoOn() {
+				MainForm form = new MainForm(null);
+				Hashtable table = (Hashtable)typeof(MainForm).GetField("accelHash", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+
+				Assert.True(table.ContainsKey(new AcceleratorKey(Keys.Control | Keys.O)));
+				Assert.Equal("path", table[Keys.Control | Keys.O].ToString());
+				Assert.False(Key(form, Keys.Control | Keys.X));
+			}
+
+			[Fact]
+			public void LeavingThePathBoxValidatesTheTypedPath() {
+				MainForm form = new MainForm(this.Archive("typed.tig"));
+				CancelEventArgs e = new CancelEventArgs(true);
+
+				typeof(Control).GetMethod("OnValidating", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Get<TextBox>(form, "tbPath"), new object[] { e });
+				Assert.False(e.Cancel);
+			}
+
+			[Fact]
 			public void ScanShowsMissingReferencesInRedAndCountsThem() {
 				Directory.CreateDirectory(Path.Combine(this.dir, "group"));
 				File.WriteAllText(Path.Combine(this.dir, "group", "main.stale.89p"), "from an earlier scan");
@@ -118,6 +150,15 @@ namespace UnresRef.Tests {
 			}
 
 			[Fact]
+			public void ChangingAFilterClearsTheResults() {
+				MainForm form = this.Scan("main.a.89p", "\r main\\gone(1)");
+
+				Get<CheckBox>(form, "cbFound").Checked = true;
+				Assert.Empty(Get<TreeView>(form, "tvResults").Nodes);
+				Assert.Equal(string.Empty, Get<Label>(form, "lblState").Text);
+			}
+
+			[Fact]
 			public void FiltersChooseCallersAndReferences() {
 				MainForm form = new MainForm(this.Archive("group.tig",
 					"main.prog.89p", "\r main\\helper(1)\r main\\gone(2)\r ab\x80\\fn(3)\r ab\x80\\fn(4)",
@@ -129,6 +170,41 @@ namespace UnresRef.Tests {
 				Key(form, Keys.Control | Keys.S);
 
 				Assert.Equal("[ab_alpha_[ab_alpha_.fn.89f]][main![main.helper.89f][main.prog.89p![main.helper][main.gone!][ab_alpha_.fn (n)]]]", Texts(Get<TreeView>(form, "tvResults").Nodes));
+			}
+
+			[Fact]
+			public void ACallersFileIsShownAsTextWithSymbols() {
+				string tig = this.Archive("view.tig", "main.show.89f", "\rshow()\rFunc\r a\x0016b\x9c\x8c\x80\r main\\gone()\rEndFunc");
+				MainForm form = new MainForm(tig);
+				Key(form, Keys.Control | Keys.S);
+
+				Content content = new Content();
+				string name = Get<TreeView>(form, "tvResults").Nodes[0].Nodes[0].Text;
+				content.SetText(name, Core.GetFunction(Path.Combine(this.dir, "view", name)));
+
+				Assert.Equal("main.show.89f", content.Text);
+				Assert.Equal(new[] { "", "show()", "Func", " a→b≤πα", " main\\gone()", "EndFunc" }, Get<TextBox>(content, "tbContent").Lines);
+			}
+
+			[Fact]
+			public void DoubleClickExpandsAndCollapsesAllNodes() {
+				TreeView tree = Get<TreeView>(this.Scan("main.a.89p", "\r main\\gone(1)"), "tvResults");
+				MethodInfo doubleClick = typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance);
+
+				doubleClick.Invoke(tree, new object[] { EventArgs.Empty });
+				Assert.True(tree.Nodes[0].Nodes[0].IsExpanded);
+				doubleClick.Invoke(tree, new object[] { EventArgs.Empty });
+				Assert.False(tree.Nodes[0].IsExpanded);
+			}
+
+			[Fact]
+			public void ClosingDeletesTheUnpackedFolder() {
+				MainForm form = this.Scan("main.a.89p", "\r main\\gone(1)");
+				form.Show();
+
+				Assert.True(Directory.Exists(Path.Combine(this.dir, "group")));
+				form.Close();
+				Assert.False(Directory.Exists(Path.Combine(this.dir, "group")));
 			}
 		#endregion
 	}
