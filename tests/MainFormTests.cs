@@ -174,13 +174,11 @@ namespace UnresRef.Tests {
 
 			[Fact]
 			public void ACallersFileIsShownAsTextWithSymbols() {
-				string tig = this.Archive("view.tig", "main.show.89f", "\rshow()\rFunc\r a\x0016b\x9c\x8c\x80\r main\\gone()\rEndFunc");
-				MainForm form = new MainForm(tig);
-				Key(form, Keys.Control | Keys.S);
-
+				MainForm form = this.Scan("main.show.89f", "\rshow()\rFunc\r a\x0016b\x9c\x8c\x80\r main\\gone()\rEndFunc");
 				Content content = new Content();
 				string name = Get<TreeView>(form, "tvResults").Nodes[0].Nodes[0].Text;
-				content.SetText(name, Core.GetFunction(Path.Combine(this.dir, "view", name)));
+
+				content.SetText(name, Core.GetFunction(Path.Combine(this.dir, "group", name)));
 
 				Assert.Equal("main.show.89f", content.Text);
 				Assert.Equal(new[] { "", "show()", "Func", " a→b≤πα", " main\\gone()", "EndFunc" }, Get<TextBox>(content, "tbContent").Lines);
