@@ -115,6 +115,9 @@ namespace UnresRef.Tests {
 
 				Assert.Equal("[main![main.prog.89p![main.gone (n)!]]]", Texts(Get<TreeView>(form, "tvResults").Nodes));
 				Assert.Equal("1 unresolved references found (3 files scanned)", Get<Label>(form, "lblState").Text);
+
+				Get<TextBox>(form, "tbPath").Text = string.Empty;
+				Assert.False(Key(form, Keys.Control | Keys.S));
 			}
 
 			[Fact]

@@ -54,7 +54,9 @@ namespace UnresRef {
 							this.bPath_Click(null, null); cancel = true;
 							break;
 						case accel.scan:
-							this.bScan_Click(null, null); cancel = true;
+							if (this.bScan.Enabled) {
+								this.bScan_Click(null, null); cancel = true;
+							}
 							break;
 					}
 				}
@@ -63,7 +65,12 @@ namespace UnresRef {
 			}
 
 			private void bPath_Click(object sender, EventArgs e) {
-				this.tbPath.Text = this.GetPath();
+				string path = this.GetPath();
+
+				if (path != null) {
+					this.tbPath.Text = path;
+				}
+
 				this.Init();
 				this.AcceptButton = this.bScan;
 			}
@@ -324,9 +331,8 @@ namespace UnresRef {
 
 				if (dlg.ShowDialog(this) == DialogResult.OK) {
 					path = dlg.FileName;
+					this.selPath = Path.GetDirectoryName(path); // store the path
 				}
-
-				this.selPath = Path.GetDirectoryName(path); // store the path
 
 				return path;
 			}
