@@ -288,7 +288,7 @@ namespace UnresRef {
 			private bool ReferenceMissing(TreeNode callerNode, string reference) {
 				bool refMissing = false;
 				reference = reference.Replace(Core.DivFoldFunc, '.');
-				bool exists = this.FileExits(reference);
+				bool exists = this.FileExists(reference);
 
 				if ((this.cbMissing.Checked && !exists) || this.cbFound.Checked) {
 					TreeNode refNode = this.GetSubnode(callerNode, Core.ConvertAll(Core.Greek, reference));
@@ -342,7 +342,7 @@ namespace UnresRef {
 			/// </summary>
 			/// <param name="name">The name of reference.</param>
 			/// <returns></returns>
-			private bool FileExits(string name) {
+			private bool FileExists(string name) {
 				bool exist = false;
 
 				if (string.IsNullOrEmpty(name) == false) {
