@@ -287,7 +287,7 @@ namespace UnresRef {
 			/// <returns></returns>
 			private bool ReferenceMissing(TreeNode callerNode, string reference) {
 				bool refMissing = false;
-				reference = reference.Replace(Core.DivFoldFunc, '.');
+				reference = reference.Replace(Core.DivFoldFunc, dot);
 				bool exists = this.FileExists(reference);
 
 				if ((this.cbMissing.Checked && !exists) || this.cbFound.Checked) {
