@@ -22,7 +22,7 @@ namespace UnresRef {
 			
 			private const int notFound    = -1;	
 		
-			// extensions of archives with multling
+			// extensions of the calculators' function and program files
 			private static List<string> extension = new List<string>() {
 				".89f", ".89p", ".89z",
 				".92f", ".92p", ".92z",
